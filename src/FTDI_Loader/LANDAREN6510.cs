@@ -409,7 +409,7 @@ namespace BriroLio
                             Version = tmpFrame[1],
                             HW = tmpFrame[2],
                             SW = tmpFrame[3],
-                            SerialNum = BitConverter.ToUInt16(tmpFrame, 4)
+                            SerialNum = BitConverter.ToUInt32(tmpFrame, 4)
                         };
                     }
                     else if (tmpFrame[1] == ((byte)FuncID.DeviceID | 0x80)) 
