@@ -131,7 +131,7 @@ namespace BriroLio
 
                         //Erase
                         landaren.RecorderErase();
-                        TreeNode node = deviceNode.Nodes.Add("FILE", "Erased", 4, 4);
+                        deviceNode.Nodes.Add("FILE", "Erased", 4, 4);
                         Application.DoEvents();
                     }catch(LANDAREN6510.DeviceConnectException){
                         //Zařízení není připojeno
